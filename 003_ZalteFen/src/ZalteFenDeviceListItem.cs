@@ -22,11 +22,7 @@ namespace ZalteFen
 		private bool isHighSpeed;
 		private bool isSelfPowered;
 
-		/// <summary>
-		/// The manufacturer default lacks the trailing dot used by the other defaults, so callers
-		/// comparing against "n.a." see a different string here.
-		/// </summary>
-		private String manufacturerName = "n.a";
+		private String manufacturerName = "n.a.";
 		private String productName = "n.a.";
 		private String serialNumber = "n.a.";
 		private String configurationDescription = "n.a.";

@@ -15,24 +15,24 @@ namespace ZalteFen
 		{
 			int r, br;
 			byte[] data;
-			ZalteFenTransferData td = new ZalteFenTransferData();
+			ZalteFenTransfer td = new ZalteFenTransfer();
 
 			// First read 2 bytes to find out the length of the data
 			data = new byte[2];
-			td.SetupPacket_Direction = USBTransferDirection.DeviceToHost;
-			td.SetupPacket_RequestType = USBRequestType.Standard;
-			td.SetupPacket_Recipient = Recipient.Device;
-			td.SetupPacket_bRequest = 6;
+			td.SetupPacket.Direction = USBTransferDirection.DeviceToHost;
+			td.SetupPacket.RequestType = USBRequestType.Standard;
+			td.SetupPacket.Recipient = Recipient.Device;
+			td.SetupPacket.bRequest = 6;
 			// 0x300 places descriptor type 3 (string) in the high byte and index 0 in the low
 			// byte.
-			td.SetupPacket_wValue = 0x300;
-			td.SetupPacket_wIndex = 0x000;
-			td.SetupPacket_wLength = (ushort)data.Length;
+			td.SetupPacket.wValue = 0x300;
+			td.SetupPacket.wIndex = 0x000;
+			td.SetupPacket.wLength = (ushort)data.Length;
 			td.EndpointAddress = 0;
 
 			r = 0;
 			br = 0;
-			r = Win32API.DeviceIoControl(handle, 0x22002Fu, td, td.Size, data, data.Length, out br, IntPtr.Zero);
+			r = Win32API.DeviceIoControl(handle, 0x22002Fu, td.UnmanagedPointer, ZalteFenTransfer.Size, data, data.Length, out br, IntPtr.Zero);
 			if(r == 0)
 			{
 				// A failed first request returns null, but short reads and a failed second request
@@ -51,18 +51,18 @@ namespace ZalteFen
 			data = new byte[len];
 			ushort[] ret = new ushort[(len - 2) / 2];
 
-			td.SetupPacket_Direction = USBTransferDirection.DeviceToHost;
-			td.SetupPacket_RequestType = USBRequestType.Standard;
-			td.SetupPacket_Recipient = Recipient.Device;
-			td.SetupPacket_bRequest = 6;
-			td.SetupPacket_wValue = 0x300;
-			td.SetupPacket_wIndex = 0x000;
-			td.SetupPacket_wLength = (ushort)data.Length;
+			td.SetupPacket.Direction = USBTransferDirection.DeviceToHost;
+			td.SetupPacket.RequestType = USBRequestType.Standard;
+			td.SetupPacket.Recipient = Recipient.Device;
+			td.SetupPacket.bRequest = 6;
+			td.SetupPacket.wValue = 0x300;
+			td.SetupPacket.wIndex = 0x000;
+			td.SetupPacket.wLength = (ushort)data.Length;
 			td.EndpointAddress = 0;
 
 			r = 0;
 			br = 0;
-			r = Win32API.DeviceIoControl(handle, 0x22002Fu, td, td.Size, data, data.Length, out br, IntPtr.Zero);
+			r = Win32API.DeviceIoControl(handle, 0x22002Fu, td.UnmanagedPointer, ZalteFenTransfer.Size, data, data.Length, out br, IntPtr.Zero);
 			if(r == 0)
 			{
 				throw new ZalteFenException("Unable to query the language-ID codes.");
@@ -95,24 +95,24 @@ namespace ZalteFen
 		{
 			int r, br;
 			byte[] data;
-			ZalteFenTransferData td = new ZalteFenTransferData();
+			ZalteFenTransfer td = new ZalteFenTransfer();
 
 			// First read 2 bytes to find out the length of the data
 			data = new byte[2];
-			td.SetupPacket_Direction = USBTransferDirection.DeviceToHost;
-			td.SetupPacket_RequestType = USBRequestType.Standard;
-			td.SetupPacket_Recipient = Recipient.Device;
-			td.SetupPacket_bRequest = 6;
+			td.SetupPacket.Direction = USBTransferDirection.DeviceToHost;
+			td.SetupPacket.RequestType = USBRequestType.Standard;
+			td.SetupPacket.Recipient = Recipient.Device;
+			td.SetupPacket.bRequest = 6;
 			// The high byte keeps type 3 and the low byte carries the string index. For example,
 			// index 2 gives 0x302.
-			td.SetupPacket_wValue = (ushort)(0x300 + index);
-			td.SetupPacket_wIndex = langId;
-			td.SetupPacket_wLength = (ushort)data.Length;
+			td.SetupPacket.wValue = (ushort)(0x300 + index);
+			td.SetupPacket.wIndex = langId;
+			td.SetupPacket.wLength = (ushort)data.Length;
 			td.EndpointAddress = 0;
 
 			r = 0;
 			br = 0;
-			r = Win32API.DeviceIoControl(handle, 0x22002Fu, td, td.Size, data, data.Length, out br, IntPtr.Zero);
+			r = Win32API.DeviceIoControl(handle, 0x22002Fu, td.UnmanagedPointer, ZalteFenTransfer.Size, data, data.Length, out br, IntPtr.Zero);
 			if(r == 0)
 			{
 				throw new ZalteFenException("Unable to query the USB string descriptor.");
@@ -129,18 +129,18 @@ namespace ZalteFen
 			data = new byte[len];
 			char[] ret = new char[(len - 2) / 2];
 
-			td.SetupPacket_Direction = USBTransferDirection.DeviceToHost;
-			td.SetupPacket_RequestType = USBRequestType.Standard;
-			td.SetupPacket_Recipient = Recipient.Device;
-			td.SetupPacket_bRequest = 6;
-			td.SetupPacket_wValue = (ushort)(0x300 + index);
-			td.SetupPacket_wIndex = langId;
-			td.SetupPacket_wLength = (ushort)data.Length;
+			td.SetupPacket.Direction = USBTransferDirection.DeviceToHost;
+			td.SetupPacket.RequestType = USBRequestType.Standard;
+			td.SetupPacket.Recipient = Recipient.Device;
+			td.SetupPacket.bRequest = 6;
+			td.SetupPacket.wValue = (ushort)(0x300 + index);
+			td.SetupPacket.wIndex = langId;
+			td.SetupPacket.wLength = (ushort)data.Length;
 			td.EndpointAddress = 0;
 
 			r = 0;
 			br = 0;
-			r = Win32API.DeviceIoControl(handle, 0x22002Fu, td, td.Size, data, data.Length, out br, IntPtr.Zero);
+			r = Win32API.DeviceIoControl(handle, 0x22002Fu, td.UnmanagedPointer, ZalteFenTransfer.Size, data, data.Length, out br, IntPtr.Zero);
 			if(r == 0)
 			{
 				throw new ZalteFenException("Unable to query the USB string descriptor.");
