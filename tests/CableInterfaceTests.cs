@@ -1,4 +1,5 @@
 using System.Collections.Generic;
+using System.Threading;
 using CableInterface.Serial;
 using Xunit;
 
@@ -44,6 +45,19 @@ namespace Tests {
 			connector.disconnectInputBitstream();
 			connector.putBits(new bit[] { bit.zero });
 			Assert.Equal(new[] { "putBits 2" }, sink.calls);
+
+			// a receiver that another thread disconnects meanwhile is either called or skipped
+			Recorder other = new Recorder();
+			Thread swapper = new Thread(() => {
+				for (int i = 0; i < 5000000; i++) {
+					connector.connectInputBitstream(other);
+					connector.disconnectInputBitstream();
+				}
+			});
+			swapper.Start();
+			while (swapper.IsAlive) {
+				connector.putBits(new bit[0]);
+			}
 		}
 
 		[Fact]

@@ -31,16 +31,18 @@ namespace CableInterface.Serial {
 		/// returns 0.
 		/// </summary>
 		public CableInterface.Serial.bit[] fetch(int num){
-			if (theOutputBitstream!=null) {
-				return theOutputBitstream.fetch(num);
+			OutputBitstream source = theOutputBitstream;
+			if (source!=null) {
+				return source.fetch(num);
 			}
 			else {
 				return new CableInterface.Serial.bit[0];
 			}
 		}
 		public int getLength(){
-			if (theOutputBitstream!=null) {
-				return theOutputBitstream.getLength();
+			OutputBitstream source = theOutputBitstream;
+			if (source!=null) {
+				return source.getLength();
 			}
 			else {
 				return 0;

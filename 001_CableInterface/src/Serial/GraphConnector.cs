@@ -27,18 +27,21 @@ namespace CableInterface.Serial{
 			}
 		}
 		public void refresh(line theLine, outputPair[] pattern){
-			if (theGraph!=null) {
-				theGraph.refresh(theLine, pattern);
+			Graph graph = theGraph;
+			if (graph!=null) {
+				graph.refresh(theLine, pattern);
 			}
 		}
 		public void refresh(line theLine, int length){
-			if (theGraph!=null) {
-				theGraph.refresh(theLine, length);
+			Graph graph = theGraph;
+			if (graph!=null) {
+				graph.refresh(theLine, length);
 			}
 		}
 		public void extendTo(long time){
-			if (theGraph!=null) {
-				theGraph.extendTo(time);
+			Graph graph = theGraph;
+			if (graph!=null) {
+				graph.extendTo(time);
 			}
 		}
 
@@ -47,19 +50,22 @@ namespace CableInterface.Serial{
 		/// called.
 		/// </summary>
 		public void shutDown(){
-			if (theGraph!=null) {
-				theGraph.shutDown();
+			Graph graph = theGraph;
+			if (graph!=null) {
+				graph.shutDown();
 			}
 		}
 
 		public void disable() {
-			if (theGraph!=null) {
-				theGraph.disable();
+			Graph graph = theGraph;
+			if (graph!=null) {
+				graph.disable();
 			}
 		}
 		public void enable() {
-			if (theGraph!=null) {
-				theGraph.enable();
+			Graph graph = theGraph;
+			if (graph!=null) {
+				graph.enable();
 			}
 		}
 	}

@@ -22,11 +22,13 @@ namespace CableInterface.Serial{
 			}
 		}
 		/// <summary>
-		/// With nothing connected, the data is dropped without notice.
+		/// With nothing connected, the data is dropped without notice. The field is read once, so a
+		/// receiver that another thread disconnects meanwhile is still called or skipped as a whole.
 		/// </summary>
 		public void putBits(bit[] data){
-			if (theInputBitstream!=null) {
-				theInputBitstream.putBits(data);
+			InputBitstream receiver = theInputBitstream;
+			if (receiver!=null) {
+				receiver.putBits(data);
 			}
 		}
 	}
