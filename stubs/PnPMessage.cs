@@ -53,6 +53,14 @@ namespace PnPMessage
 			}
 		}
 
+		public void UnregisterDevice(IntPtr deviceHandle)
+		{
+			lock (registrations)
+			{
+				registrations.Remove(new KeyValuePair<PnPMessageHandler, IntPtr>(this, deviceHandle));
+			}
+		}
+
 		internal void RaisePnPEvent(PnPEventArgs e)
 		{
 			PnPEventDelegate ev = PnPEvent;

@@ -1,4 +1,5 @@
 using System;
+using System.Runtime.CompilerServices;
 using System.Runtime.InteropServices;
 using System.Text;
 using PnPMessage;
@@ -322,6 +323,22 @@ namespace Tests
 				next.EndpointAddress = 0x01;
 				Assert.Throws<ObjectDisposedException>(() => ep.BeginTransfer(new byte[1], 0, 1, next));
 			}
+
+			// the PnP handler it registered with no longer holds the closed device
+			PnPMessageHandler handler = new PnPMessageHandler();
+			WeakReference closed = OpenAndClose(handler);
+			GC.Collect();
+			GC.WaitForPendingFinalizers();
+			Assert.False(closed.IsAlive);
+			GC.KeepAlive(handler);
+		}
+
+		[MethodImpl(MethodImplOptions.NoInlining)]
+		static WeakReference OpenAndClose(PnPMessageHandler handler)
+		{
+			ZalteFenDevice device = new ZalteFenDevice(FirstItem(), handler);
+			device.Close();
+			return new WeakReference(device);
 		}
 
 		[Fact]

@@ -299,11 +299,12 @@ namespace ZalteFen
 				// Find and store the interface-data for the new alternate setting
 				ZalteFenInterfaceListItem l = deviceData[value];
 				// By this point the driver has already accepted the new setting and
-				// currentAlternateSetting has been overwritten. A lookup miss therefore leaves
-				// those two out of step with currentInterfaceData and the endpoint list.
+				// currentAlternateSetting has been overwritten. A lookup miss would leave those two
+				// out of step with currentInterfaceData and the endpoint list, so the device is
+				// closed.
 				if (l == null)
 				{
-					Win32API.CloseHandle(deviceHandle);
+					Dispose();
 					throw new ZalteFenDeviceException("The alternate setting is invalid.");
 				}
 				currentInterfaceData = l;
@@ -443,6 +444,7 @@ namespace ZalteFen
 			if (r == 0)
 			{
 				Win32API.CloseHandle(deviceHandle);
+				GC.SuppressFinalize(this);
 				throw new ZalteFenDeviceException("Unable to query the driver version.");
 			}
 			// The version is compared as a packed number, where 0x20000 corresponds to version 2.0
@@ -450,6 +452,7 @@ namespace ZalteFen
 			if (ver < 0x20000u)
 			{
 				Win32API.CloseHandle(deviceHandle);
+				GC.SuppressFinalize(this);
 				throw new ZalteFenDeviceException("At least version 2.0 of the device driver is required.");
 			}
 
@@ -464,6 +467,7 @@ namespace ZalteFen
 			if (r == 0)
 			{
 				Win32API.CloseHandle(deviceHandle);
+				GC.SuppressFinalize(this);
 				throw new ZalteFenDeviceException("Unable to query the current alternate setting.");
 			}
 			currentAlternateSetting = setting;
@@ -473,6 +477,7 @@ namespace ZalteFen
 			if (currentInterfaceData == null)
 			{
 				Win32API.CloseHandle(deviceHandle);
+				GC.SuppressFinalize(this);
 				throw new ZalteFenDeviceException("The current alternate setting is invalid.");
 			}
 
@@ -518,6 +523,7 @@ namespace ZalteFen
 				pnpMsgHandler.RegisterDevice(deviceHandle);				
 				// Register to the device-removal event that is triggered by the PnPMessage-Handler
 				pnpMsgHandler.PnPEvent += new PnPEventDelegate(PnPEventHandler);
+				this.pnpMsgHandler = pnpMsgHandler;
 			}
 		}
 
@@ -532,6 +538,9 @@ namespace ZalteFen
 
 		// The control endpoint
 		private ZalteFenControlEndpoint controlEndpoint;
+
+		// The PnP-handler the device is registered at, if any
+		private PnPMessage.PnPMessageHandler pnpMsgHandler;
 
 		// The version number of the device-driver
 		private uint driverVersion;
@@ -696,6 +705,13 @@ namespace ZalteFen
 			{
 				if (disposing)
 				{
+					// Leave the device-removal event handler
+					if (pnpMsgHandler != null)
+					{
+						pnpMsgHandler.PnPEvent -= new PnPEventDelegate(PnPEventHandler);
+						pnpMsgHandler.UnregisterDevice(deviceHandle);
+					}
+
 					// Abort and finish pending transfers
 					controlEndpoint.AbortAndFinishPendingTransfers(deviceHandle);
 					for (int i = 0; i < endpoints.Count; i++)
