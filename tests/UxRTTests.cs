@@ -201,6 +201,35 @@ namespace Tests
         }
 
         [Fact]
+        public void AFailedBackgroundWriteRaisesErrorAndEndsTheChain()
+        {
+            List<string> events = new List<string>();
+            using (PtyCable cable = new PtyCable())
+            {
+                // the port closes under the chain: the next chunk can't start
+                UxRT.UxRT uxrt = Connect(cable, events);
+                uxrt.RegisterForWrite(num => { uxrt.Disconnect(); return new byte[] { 65 }; });
+                uxrt.Connect();
+                Queue<byte[]> chunks = new Queue<byte[]>(new[] { new byte[] { 66 } });
+                uxrt.RegisterForWrite(num => chunks.Count > 0 ? chunks.Dequeue() : null);
+                Assert.Equal("B", cable.Receive());
+                lock (events) Assert.Equal(new[] { "Connected", "Disconnected", "Error writing to device.", "Disconnected", "Connected" }, events);
+                uxrt.ShutDown();
+            }
+
+            // the far end hangs up: the chunk that was started fails
+            List<string> hungUp = new List<string>();
+            PtyCable gone = new PtyCable();
+            UxRT.UxRT second = Connect(gone, hungUp);
+            gone.Dispose();
+            second.RegisterForWrite(num => new byte[] { 67 });
+            for (int i = 0; i < 100 && hungUp.Count < 2; i++) Thread.Sleep(20);
+            second.RegisterForWrite(num => null);
+            lock (hungUp) Assert.Equal(new[] { "Connected", "Error writing to device." }, hungUp);
+            second.ShutDown();
+        }
+
+        [Fact]
         public void InvalidSettingsRaiseErrorAndKeepThePreviousValue()
         {
             List<string> events = new List<string>();

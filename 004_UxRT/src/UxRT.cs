@@ -13,6 +13,8 @@ namespace UxRT
     {
         private CableInterface.UxRT.UxRTInterface theUxrtInterface = null;
         private SerialPort theSerialPort = null;
+        // The last byte that text mode passed to the port, carried into the next Send or chunk
+        private byte lastSentByte = 0;
 
         private string p_DeviceName = null;
         public string DeviceName
@@ -364,14 +366,15 @@ namespace UxRT
 
         /// <summary>
         /// Each CR or LF becomes the terminator chosen by SendPerR and SendPerN, except that a CR
-        /// or LF that directly follows a CR is dropped. With both flags set, "a\r\nb" becomes a CR
+        /// or LF that directly follows a CR is dropped, even when that CR ended the previous Send
+        /// or chunk. With both flags set, "a\r\nb" becomes a CR
         /// LF b, and "a\nb" also becomes a CR LF b. With neither flag set, line breaks are removed
         /// entirely.
         /// </summary>
         void ProcessSendData(ref byte[] data)
         {
             int cnt = 0;
-            byte last = 0;
+            byte last = lastSentByte;
             // First pass only counts the output length. It must apply exactly the same rules as
             // the filling pass below, or tdata is sized wrong.
             for (int i = 0; i < data.Length; i++)
@@ -391,7 +394,7 @@ namespace UxRT
             }
             byte[] tdata = new byte[cnt];
             cnt = 0;
-            last = 0;
+            last = lastSentByte;
             for (int i = 0; i < data.Length; i++)
             {
                 if (data[i] == 13 || data[i] == 10)
@@ -417,17 +420,18 @@ namespace UxRT
                 }
                 last = data[i];
             }
+            lastSentByte = last;
             data = tdata;
         }
 
         void theSerialPort_DataReceived(object sender, SerialDataReceivedEventArgs e)
         {
-            // The buffer is sized from the bytes available when the event fires. Bytes that arrive
-            // later are handled by a later event.
+            // The buffer is sized from the bytes available when the event fires, and cut to what
+            // Read returns. Bytes that arrive later are handled by a later event.
             byte[] data = new byte[theSerialPort.BytesToRead];
             try
             {
-                theSerialPort.Read(data, 0, data.Length);
+                Array.Resize(ref data, theSerialPort.Read(data, 0, data.Length));
             }
             catch (Exception)
             {
@@ -513,10 +517,26 @@ namespace UxRT
         /// <summary>
         /// Each chunk request asks for at most the smaller of the write and read buffer sizes.
         /// Returning null ends the chain and clears ReadyToSend, which lets a new RegisterForWrite
-        /// succeed.
+        /// succeed. A failed write ends it the same way, after raising Error.
         /// </summary>
         void AsyncWriteDone(IAsyncResult r)
         {
+            try
+            {
+                // Ends the chunk that has completed; a write that failed throws here.
+                if (r != null)
+                    theSerialPort.BaseStream.EndWrite(r);
+            }
+            catch (Exception)
+            {
+                ReadyToSend = null;
+                OnError("Error writing to device.");
+                if (!theSerialPort.IsOpen)
+                {
+                    OnDisconnected();
+                }
+                return;
+            }
             byte[] data = ReadyToSend(Math.Min(WriteBuffer,ReadBuffer));
             if (data == null)
             {
@@ -533,6 +553,7 @@ namespace UxRT
             }
             catch (Exception)
             {
+                ReadyToSend = null;
                 OnError("Error writing to device.");
                 if (!theSerialPort.IsOpen)
                 {
