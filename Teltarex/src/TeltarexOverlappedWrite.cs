@@ -19,10 +19,6 @@ namespace Teltarex
             IOStart = DateTime.Now.Ticks;
             try
             {
-                UInt32 byteCount;
-                byteCount = (UInt32)p_buf.Length;
-                UInt32 baudRate;
-                baudRate = (UInt32)p_BaudRate;
                 // The transfer handle is kept so WaitForIO can finish this same write; StartIO
                 // must run before WaitForIO.
                 wrTransfer = theCable.BeginWriteTransfer(p_buf);
