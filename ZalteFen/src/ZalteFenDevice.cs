@@ -297,17 +297,17 @@ namespace ZalteFen
 				currentAlternateSetting = value;
 
 				// Find and store the interface-data for the new alternate setting
-				ZalteFenInterfaceListItem l = deviceData[value];
+				ZalteFenInterfaceListItem interfaceData = deviceData[value];
 				// By this point the driver has already accepted the new setting and
 				// currentAlternateSetting has been overwritten. A lookup miss would leave those two
 				// out of step with currentInterfaceData and the endpoint list, so the device is
 				// closed.
-				if (l == null)
+				if (interfaceData == null)
 				{
 					Dispose();
 					throw new ZalteFenDeviceException("The alternate setting is invalid.");
 				}
-				currentInterfaceData = l;
+				currentInterfaceData = interfaceData;
 
 				// Store the endpoints for the new alternate setting
 				endpoints.Clear();
@@ -316,28 +316,28 @@ namespace ZalteFen
 				// bulk and interrupt.
 				for (int i = 0; i < currentInterfaceData.Descriptor.bNumEndpoints; i++)
 				{
-					ZalteFenEndpointListItem exl = currentInterfaceData[i];
+					ZalteFenEndpointListItem endpointData = currentInterfaceData[i];
 
-					ZalteFenEndpoint ex;
-					switch (exl.Type)
+					ZalteFenEndpoint endpoint;
+					switch (endpointData.Type)
 					{
 						case USBEndpointType.Isochronous:
-							ex = new ZalteFenIsochronousEndpoint(this, exl);
+							endpoint = new ZalteFenIsochronousEndpoint(this, endpointData);
 							break;
 
 						case USBEndpointType.Bulk:
-							ex = new ZalteFenBulkEndpoint(this, exl);
+							endpoint = new ZalteFenBulkEndpoint(this, endpointData);
 							break;
 
 						case USBEndpointType.Interrupt:
-							ex = new ZalteFenInterruptEndpoint(this, exl);
+							endpoint = new ZalteFenInterruptEndpoint(this, endpointData);
 							break;
 
 						default:
 							throw new ZalteFenDeviceException("Invalid endpoint type.");
 					}
 
-					endpoints.Add(ex);
+					endpoints.Add(endpoint);
 				}
 			}
 		}
@@ -490,21 +490,21 @@ namespace ZalteFen
 			// Create the endpoints for the current alternate setting
 			for (int i = 0; i < currentInterfaceData.Descriptor.bNumEndpoints; i++)
 			{
-				ZalteFenEndpointListItem dpl = currentInterfaceData[i];
+				ZalteFenEndpointListItem endpointData = currentInterfaceData[i];
 
-				ZalteFenEndpoint dp;
-				switch (dpl.Type)
+				ZalteFenEndpoint endpoint;
+				switch (endpointData.Type)
 				{
 					case USBEndpointType.Isochronous:
-						dp = new ZalteFenIsochronousEndpoint(this, dpl);
+						endpoint = new ZalteFenIsochronousEndpoint(this, endpointData);
 						break;
 
 					case USBEndpointType.Bulk:
-						dp = new ZalteFenBulkEndpoint(this, dpl);
+						endpoint = new ZalteFenBulkEndpoint(this, endpointData);
 						break;
 
 					case USBEndpointType.Interrupt:
-						dp = new ZalteFenInterruptEndpoint(this, dpl);
+						endpoint = new ZalteFenInterruptEndpoint(this, endpointData);
 						break;
 
 					default:
@@ -513,7 +513,7 @@ namespace ZalteFen
 						throw new ZalteFenDeviceException("Invalid endpoint type.");
 				}
 
-				endpoints.Add(dp);
+				endpoints.Add(endpoint);
 			}
 		
 			// Register the device at the device-removal event handler 			
