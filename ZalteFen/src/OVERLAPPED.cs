@@ -120,8 +120,7 @@ namespace ZalteFen
 		{
 			get
 			{
-				// Example: 8 + 3*8 = 32 bytes on 64-bit, and 8 + 3*4 = 20 bytes on 32-bit. The
-				// constructor must allocate the same amount.
+				// Example: 8 + 3*8 = 32 bytes on 64-bit, and 8 + 3*4 = 20 bytes on 32-bit.
 				return 8 + 3*IntPtr.Size;
 			}
 		}
@@ -146,7 +145,7 @@ namespace ZalteFen
 		{
 			// The memory is zeroed, because the kernel reads these fields when the structure is
 			// passed to an I/O call.
-			int sz = 8 + 3*IntPtr.Size;
+			int sz = Size;
 			ptr = Marshal.AllocHGlobal(sz);
 
 			// Initialize to zero

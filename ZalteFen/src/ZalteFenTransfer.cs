@@ -260,9 +260,9 @@ namespace ZalteFen
 		public ZalteFenTransfer()
 		{
 			// The block is zeroed byte by byte because AllocHGlobal leaves its contents undefined.
-			this.ptr = Marshal.AllocHGlobal(USBSetupPacket.Size + 12);
+			this.ptr = Marshal.AllocHGlobal(Size);
             int i;
-            for (i = 0; i < USBSetupPacket.Size + 12; i++)
+            for (i = 0; i < Size; i++)
 		    {
 			    Marshal.WriteByte(this.ptr, i, 0);
 		    }
